@@ -54,7 +54,7 @@ namespace Renrelia.Hostpanel.Plugins.MicrosoftSignIn.Infrastructure
         /// <summary>
         /// Null comes back when neither the cached set nor a fresh fetch holds keyId.
         /// </summary>
-        public Task<SigningKey> FindAsync(string keyId, CancellationToken ct)
+        public Task<SigningKey?> FindAsync(string keyId, CancellationToken ct)
             => _cache.FindAsync(_client.KeysAddress, keyId, _client.FetchSigningKeysAsync, ct);
     }
     /// <summary>Talks to Microsoft's token, key and metadata endpoints, and nothing else.</summary>
