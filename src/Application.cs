@@ -38,8 +38,8 @@ namespace Renrelia.Hostpanel.Plugins.MicrosoftSignIn.Application
     /// <summary>Begins a sign-in at Microsoft and finishes it: the code redeemed, its id_token checked, the identity read.</summary>
     public sealed class SignInCore
     {
-        /// <summary>How far the clocks here and at Microsoft may disagree on exp and nbf.</summary>
-        public static readonly TimeSpan ClockSkew = TimeSpan.FromMinutes(5);
+        /// <summary>How many seconds the clocks here and at Microsoft may disagree by on exp and nbf.</summary>
+        private const long ClockSkewSeconds = 300;
 
         private readonly IMicrosoftIdentityApi _api;
         private readonly ISigningKeySource _keys;
@@ -122,7 +122,6 @@ namespace Renrelia.Hostpanel.Plugins.MicrosoftSignIn.Application
         private async Task CheckAsync(IdTokenClaims claims, string nonce, CancellationToken ct)
         {
             var now = _time.GetUtcNow().ToUnixTimeSeconds();
-            var skew = (long)ClockSkew.TotalSeconds;
             // The issuer must be the one for the tenant the token itself names, so a token of one
             // tenant cannot pass as another's.
             if (claims.Version != "2.0"
@@ -131,14 +130,14 @@ namespace Renrelia.Hostpanel.Plugins.MicrosoftSignIn.Application
                 || !claims.Audiences.Contains(_settings.ClientId, StringComparer.Ordinal)
                 || claims.Nonce != nonce
                 || claims.ExpiresAt is not { } exp
-                || exp <= now - skew
-                || claims.NotBefore is { } nbf && nbf > now + skew
+                || exp <= now - ClockSkewSeconds
+                || claims.NotBefore is { } nbf && nbf > now + ClockSkewSeconds
                 || !MicrosoftTenants.TryParseCanonical(claims.TenantId, out var tenantId))
             {
                 throw Refused("The id_token's claims do not hold for this sign-in.");
             }
 
-            // A domain is resolved only when a token names a tenant, and at Microsoft's word.
+            // A configured domain names its tenant only through Microsoft's metadata.
             var configured = _settings.Tenant.IsDomain
                 ? await _api.ResolveTenantIdAsync(ct).ConfigureAwait(false)
                 : _settings.Tenant.TenantId;
@@ -177,6 +176,7 @@ namespace Renrelia.Hostpanel.Plugins.MicrosoftSignIn.Application
             }
             catch (JsonException)
             {
+                // Not JSON at all: refused below, as is JSON that is not an object.
             }
 
             throw Refused("The id_token does not hold a JSON object.");

@@ -31,7 +31,7 @@ namespace MicrosoftIdentity
     public sealed class IdentityStandIn : IAsyncDisposable
     {
         /// <summary>What an authorization code was given for, until it is redeemed once.</summary>
-        private sealed record Grant(Account Account, string Nonce, string Challenge, string RedirectUri);
+        private sealed record Grant(Account Account, string Nonce, string Challenge);
 
         private readonly WebApplication _app;
         private readonly RSA _key = RSA.Create(2048);
@@ -140,7 +140,7 @@ namespace MicrosoftIdentity
             }
 
             var code = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
-            _codes[code] = new Grant(account, query["nonce"].ToString(), query["code_challenge"].ToString(), Data.App.RedirectUri);
+            _codes[code] = new Grant(account, query["nonce"].ToString(), query["code_challenge"].ToString());
             return Results.Redirect(QueryHelpers.AddQueryString(Data.App.RedirectUri, new Dictionary<string, string?>
             {
                 ["code"] = code,
@@ -156,12 +156,12 @@ namespace MicrosoftIdentity
                 return Results.Json(new { error = "invalid_client" }, statusCode: StatusCodes.Status401Unauthorized);
             }
 
-            // A code is good once, for the redirect address it was given for, and for the verifier
+            // A code is good once, for the one redirect address, and for the verifier
             // whose S256 hash is the challenge it was given with.
             var verifier = Encoding.ASCII.GetBytes(form["code_verifier"].ToString());
             if (form["grant_type"] != "authorization_code"
                 || !_codes.TryRemove(form["code"].ToString(), out var grant)
-                || form["redirect_uri"] != grant.RedirectUri
+                || form["redirect_uri"] != Data.App.RedirectUri
                 || Base64Url.EncodeToString(SHA256.HashData(verifier)) != grant.Challenge)
             {
                 return Results.Json(new { error = "invalid_grant" }, statusCode: StatusCodes.Status400BadRequest);
